@@ -1,0 +1,11 @@
+using MediatR;
+using PublisherBackend.PayrollManagement.ECommPay.GetSignedParams;
+
+namespace PublisherBackend.PayrollManagement.ECommPay.GetActiveCardToken;
+
+/// <summary>
+/// Identifies whose pending card token to read; both parts form the cache key.
+/// </summary>
+public sealed record Query(
+    Guid PublisherId,
+    string CustomerId) : IRequest<Result>;
