@@ -1,4 +1,3 @@
-using PublisherBackend.Model;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.Storage.Models;
 using Core.Antifraud;

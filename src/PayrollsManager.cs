@@ -20,9 +20,7 @@ using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.ConfigHub.Client.Dto;
 using PublisherBackend.ConfigHub.Client.Extensions;
 using PublisherBackend.CustomerManagement.Contracts.Balance.GenerateBalanceUpdatedEvent;
-using PublisherBackend.Extensions.Extensions;
 using PublisherBackend.IntegrationEvents;
-using PublisherBackend.Model;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PayrollExecutor.Contracts.YooMoney.GetAccountId;
 using PublisherBackend.PayrollManagement.Exceptions;
@@ -691,14 +689,14 @@ public class PayrollsManager : IPayrollsManager
             {
                 foreach (var id in payrollsByCustomerId[value])
                 {
-                    id.FraudReport = fraudReport;
+                    id.FraudReports = fraudReport;
                 }
             }
             if (payrollsByDestination.ContainsKey(value))
             {
                 foreach (var id in payrollsByDestination[value])
                 {
-                    id.FraudReport = fraudReport;
+                    id.FraudReports = fraudReport;
                 }
             }
         }

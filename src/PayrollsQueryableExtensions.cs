@@ -305,6 +305,7 @@ namespace PublisherBackend.PayrollManagement
                           , payroll.currency "Currency"
                           , payroll.amount "Amount"
                           , payroll.commission "Commission"
+                          , payroll.compensation "Compensation"
                           , payroll.destination "Destination"
                           , payroll.executed_at AS "ExecutedAt"
                           , payroll.committed_at AS "CommittedAt"

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Platform.Campaign.Management.Contracts.TracksForPublisher;
 using Platform.Campaign.Management.Contracts.TracksForPublisher.GetTracksPage;
-using Platform.Receipts.Primitives.Documents;
 using PublisherBackend.PayrollManagement.GatewayAmountValidation;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.Platform.Contracts.Receipt;

@@ -28,7 +28,7 @@ namespace PublisherBackend.PayrollManagement.Currency
             // Looks up the card by customer only, across publishers; SingleOrDefaultAsync throws
             // if the customer has more than one such card.
             var customerCard = await DbContext.CustomerCards
-                .Where(x => x.CustomerId == customerId && x.Type == CardType.RussianStandard)
+                .Where(x => x.CustomerId == customerId && x.Type == CustomerCardType.RussianStandard)
                 .Select(x => x.Number)
                 .SingleOrDefaultAsync();
 

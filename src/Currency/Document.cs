@@ -1,5 +1,3 @@
-using Platform.Receipts.Primitives.Documents;
-
 namespace PublisherBackend.PayrollManagement.Currency
 {
     /// <summary>

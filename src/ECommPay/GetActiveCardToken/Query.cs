@@ -1,5 +1,4 @@
 using MediatR;
-using PublisherBackend.PayrollManagement.ECommPay.GetSignedParams;
 
 namespace PublisherBackend.PayrollManagement.ECommPay.GetActiveCardToken;
 

@@ -1,7 +1,6 @@
 using Core.Exceptions;
 using Core.RedisStorage;
 using MediatR;
-using PublisherBackend.PayrollManagement.ECommPay.GetSignedParams;
 using StackExchange.Redis;
 
 namespace PublisherBackend.PayrollManagement.ECommPay.GetActiveCardToken;

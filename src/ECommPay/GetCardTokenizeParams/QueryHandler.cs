@@ -1,7 +1,6 @@
 using MediatR;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.ECommPay;
-using PublisherBackend.Extensions.Temporary;
 using PublisherBackend.PayrollExecutor.Contracts.ECommPay.GetExecutorConfig;
 using DomainQuery = PublisherBackend.PayrollManagement.ECommPay.GetCardTokenizeParams.Query;
 using ExecutorConfigQuery = PublisherBackend.PayrollExecutor.Contracts.ECommPay.GetExecutorConfig.Query;

@@ -12,7 +12,6 @@ using PublisherBackend.IntegrationEvents;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
-using PublisherBackend.ECommPay.Payroll;
 using PublisherBackend.PayrollExecutor.Contracts;
 using PublisherBackend.PayrollManagement.Contracts.PayrollCreationStatus;
 using PublisherBackend.PayrollManagement.GatewayAmountValidation;
@@ -25,9 +24,11 @@ using Core.RabbitMqTransport;
 using Core.Serialization;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using PublisherBackend.PayrollBindings.Grpc.Client;
 using PublisherBackend.PhoneVerification.Contracts;
-using PublisherBackend.Model.ApiEntities;
+using CheckIfCommunicationIsVerifiedForAction = PublisherBackend.PayrollManagement.Contracts.PayrollCreationStatus.CheckIfCommunicationIsVerifiedForAction;
+using GetCommission = PublisherBackend.PayrollExecutor.Contracts.GetCommission;
+using GetCommunicationsVerificationsStatus = PublisherBackend.PayrollManagement.PayrollCreationStatus.GetCommunicationsVerificationsStatus;
+using GetCustomerMinimumCashback = PublisherBackend.PayrollManagement.Contracts.PayrollCreationStatus.GetCustomerMinimumCashback;
 
 namespace PublisherBackend.PayrollManagement.Payroll.Create;
 

@@ -3,7 +3,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.ConfigHub.Client.Extensions;
-using PublisherBackend.Model.Response;
 using PublisherBackend.PayrollManagement.Contracts.PayrollCreationStatus.GetCustomerMinimumCashback;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.Storage;
 
-namespace PublisherBackend.PayrollManagement.PayrollGateways.GetExistingGateways;
+namespace PublisherBackend.PayrollManagement.GetExistingGateways;
 
 /// <summary>
 /// Lists each payout gateway that at least one payout of the publisher uses.

@@ -78,7 +78,7 @@ public sealed class EventHandler : IBusConsumer<EventIn>
                         if (customerBalance.Value < minimumPayoutValue || customerBalance.Value == 0)
                             continue;
 
-                        await _mediator.Publish(new EventOut(notification.PublisherId, customerBalance.CustomerId));
+                        await _mediator.Publish(new CreatePayrollsForCustomer.EventOut(notification.PublisherId, customerBalance.CustomerId));
                     }
 
                     _logger.LogInformation(

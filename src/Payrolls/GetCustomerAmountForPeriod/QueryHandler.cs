@@ -1,7 +1,6 @@
 using Core.Storage.EntityFrameworkCore;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using PublisherBackend.Model.AmazonGateways;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 
