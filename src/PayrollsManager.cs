@@ -179,6 +179,7 @@ public class PayrollsManager : IPayrollsManager
 
     public Task<int> Count(GetPayrollsFilters request, Guid publisherId)
     {
+        request.PublisherId = publisherId;
         return _dbContext
             .GetPayrollsWithCustomerStatistics(request)
             .FilterByRequest(request)

@@ -329,8 +329,8 @@ namespace PublisherBackend.PayrollManagement
                               select * 
                               from (select payrolls.*, cs.total_cashback -> {currencyParameter} currency_cashback 
                                             from payrolls
-                                              join customer_statistic cs on payrolls.customer_id = cs.customer_id) p 
-                              where currency_cashback is not null
+                                              join customer_statistic cs on payrolls.customer_id = cs.customer_id and payrolls.publisher_id = cs.publisher_id) p 
+                              where currency_cashback is not null and p.deleted_at is null
                           ) AS payroll
                           LEFT JOIN customer_statistic AS "customerStatistic" ON payroll.customer_id = "customerStatistic".customer_id AND payroll.publisher_id = "customerStatistic".publisher_id 
                           {customerFrJoinStatement}

@@ -8,8 +8,10 @@ using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using PublisherBackend.Model.Enums;
 using PublisherBackend.PayrollManagement.Host;
 using PublisherBackend.Storage;
+using PublisherBackend.Storage.Models;
 using StackExchange.Redis;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -131,6 +133,20 @@ public sealed class TestHost : IAsyncLifetime
             await Task.Delay(200);
         }
     }
+
+    public static DbPayroll NewPayroll(Guid publisherId, string customerId, long amount = 1_000, string destination = null,
+        PayrollGateway gateway = PayrollGateway.YooMoney, DateTime? createdAt = null) => new()
+    {
+        Id = Guid.NewGuid(),
+        PublisherId = publisherId,
+        CustomerId = customerId,
+        Currency = "RUB",
+        Amount = amount,
+        Destination = destination ?? "d-" + customerId,
+        Gateway = gateway,
+        CreatedAt = createdAt ?? DateTime.UtcNow,
+        UpdatedAt = createdAt ?? DateTime.UtcNow
+    };
 
     private void SaveData() => File.WriteAllText(_dataFile, _data.ToString());
 
