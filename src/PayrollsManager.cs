@@ -118,7 +118,7 @@ public class PayrollsManager : IPayrollsManager
                     _payrollAmountForGatewayValidators.First(x => x is QiwiPhonePayrollAmountForGatewayValidator),
                 _ => throw new ArgumentOutOfRangeException(nameof(gateway), "Unknown gateway validator")
             };
-            if (await validator.IsAvailableToUse(request.Phone, request.Amount, ct))
+            if (await validator.IsAvailableToUse(request.Phone[^10..], request.Amount, ct))
             {
                 return await _mediator.Send(
                     new PayrollManagement.Payroll.Create.PayrollCreationRequest(publisherId)
