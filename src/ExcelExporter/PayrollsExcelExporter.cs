@@ -48,6 +48,7 @@ public class PayrollsExcelExporter : BaseExcelExporter<GetPayrollsPageRequest, P
         argument.NotNull(nameof(argument));
 
         var publisherId = (Guid)argument;
+        request.PublisherId = publisherId;
 
         await _getPayrollsPageRequestValidator.ValidateAndThrowAsync(request, ct);
 
