@@ -54,6 +54,19 @@ public class PayrollCreationTests(TestHost host)
         Assert.Equal(10_000, await Balance(publisherId));
     }
 
+    [Theory]
+    [InlineData(1_499_950, true)]
+    [InlineData(1_499_951, false)]
+    public async Task Create_through_Qiwi_wallet_allows_at_most_the_per_transaction_total(long amount, bool allowed)
+    {
+        var publisherId = await PublisherWithBalance(2_000_000);
+
+        var creation = Create(publisherId, amount, PayrollGateway.QiwiWallet, "79001234567");
+
+        if (allowed) Assert.Equal(amount + 50, (await creation).Amount + (await creation).Commission);
+        else Assert.Equal("maxAmountForThisDestinationReached", (await Failure(creation)).ErrorMessage);
+    }
+
     [Fact]
     public async Task Create_counts_this_months_payrolls_against_the_monthly_limit()
     {

@@ -32,6 +32,17 @@ public class PayrollLifecycleTests(TestHost host)
     }
 
     [Fact]
+    public async Task Get_reads_a_payroll_of_the_publisher_only()
+    {
+        var payroll = await Stored(TestHost.NewPayroll(_publisherId, "c-1", 900), commission: 9);
+
+        var dto = await host.Send(new Payroll.Get.Query(_publisherId, payroll.Id));
+
+        Assert.Equal((PayrollPageItemStatus.New, 900L, 9L, "c-1"), (dto.Status, dto.Amount, dto.Commission, dto.CustomerId));
+        await Assert.ThrowsAsync<NotFoundException>(() => host.Send(new Payroll.Get.Query(Guid.NewGuid(), payroll.Id)));
+    }
+
+    [Fact]
     public async Task Update_rejects_the_commitment_with_a_refund_and_keeps_a_paid_one_final()
     {
         var rejected = await Stored(TestHost.NewPayroll(_publisherId, "c-1", 1_000), commission: 20);
