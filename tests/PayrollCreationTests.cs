@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using PublisherBackend.IntegrationEvents;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PayrollManagement.Payroll.Create;
 using PublisherBackend.PhoneVerification.Contracts;
@@ -26,6 +27,8 @@ public class PayrollCreationTests(TestHost host)
 
         Assert.Equal((PayrollPageItemStatus.Approved, 100L), (payroll.Status, payroll.Commission));
         Assert.Equal(10_000 - 5_000 - 100, await Balance(publisherId));
+        Assert.Contains(host.TakeMessages<CustomerBalanceUpdatedEvent>(), x => x.PublisherId == publisherId && x.Balance == 4_900);
+        Assert.Contains(host.TakeMessages<PayrollCreatedDto>(), x => x.Id == payroll.Id && x.Status == PayrollPageItemStatus.Approved);
     }
 
     [Fact]
