@@ -165,16 +165,20 @@ public class ConsumerTests(TestHost host)
     }
 
     [Fact]
-    public async Task BatchStatusChange_rejects_commitments_with_a_refund()
+    public async Task BatchStatusChange_rejects_the_commitments_of_red_customers_with_a_refund()
     {
         var publisherId = Publisher();
         var payroll = TestHost.NewPayroll(publisherId, "c-1", 600);
-        await host.Store(payroll);
+        await host.Store(payroll, TestHost.NewPayroll(publisherId, "c-2", 900),
+            new DbFraudReport { Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "red" });
+        var filters = Filters();
+        filters.FraudLevels = ["red"];
 
-        await host.Publish(new BatchCreate.EventOut(Filters(), BatchCreate.PayrollsOperation.SetCommitmentStatusRejected, publisherId));
+        await host.Publish(new BatchCreate.EventOut(filters, BatchCreate.PayrollsOperation.SetCommitmentStatusRejected, publisherId));
 
-        await TestHost.Eventually(async () => (await Payrolls(publisherId)).Single().CommittedAt != null);
+        await TestHost.Eventually(async () => (await Payrolls(publisherId)).Any(x => x.CommittedAt != null));
         Assert.Equal(PayrollPageItemStatus.Rejected, (await host.Send(new Payroll.Get.Query(publisherId, payroll.Id))).Status);
+        Assert.Null((await Payrolls(publisherId)).Single(x => x.CustomerId == "c-2").CommittedAt);
         Assert.Equal(600, await host.Db(db => db.CustomerBalances.Where(x => x.PublisherId == publisherId).SumAsync(x => x.Value)));
     }
 

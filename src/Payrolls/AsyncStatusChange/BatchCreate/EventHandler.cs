@@ -99,6 +99,7 @@ public sealed class EventHandler : IBusConsumer<EventIn>
 	{
 		// Если для даты окончания не был задан конец для, использует текущую дату и время.
 		notification.Filters.CreatedAtTo ??= _systemClock.UtcNow.DateTime;
+		notification.Filters.PublisherId = notification.PublisherId;
 
 		// No tracking since only ids are read; the publisher check is applied on both sides of the
 		// request filters.
