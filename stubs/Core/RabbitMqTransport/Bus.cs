@@ -34,22 +34,30 @@ public interface IBusConsumer<T>
     Task<BusConsumingResult> Consume(T notification);
 }
 
-/// <summary>Queue of each message type; a delayed type's queue holds messages for a time, then hands them to its target's queue.</summary>
+/// <summary>
+/// Queue of each message type. A delayed type's messages expire after the delay and its queue then hands them to
+/// its target's queue; the delay is set on each message, so a changed delay needs no new queue.
+/// </summary>
 public sealed class BusRoutes
 {
-    private readonly Dictionary<Type, IDictionary<string, object>> _arguments = new();
+    private readonly Dictionary<Type, (Type Target, TimeSpan Delay)> _delays = new();
 
     public static string QueueOf(Type messageType) => messageType.FullName!;
 
-    public IDictionary<string, object>? ArgumentsOf(Type messageType) => _arguments.GetValueOrDefault(messageType);
+    public IDictionary<string, object>? ArgumentsOf(Type messageType) =>
+        _delays.TryGetValue(messageType, out var delay)
+            ? new Dictionary<string, object>
+            {
+                ["x-dead-letter-exchange"] = string.Empty,
+                ["x-dead-letter-routing-key"] = QueueOf(delay.Target)
+            }
+            : null;
 
-    public void Delay(Type delayedType, Type targetType, TimeSpan delay) =>
-        _arguments[delayedType] = new Dictionary<string, object>
-        {
-            ["x-message-ttl"] = (long)delay.TotalMilliseconds,
-            ["x-dead-letter-exchange"] = string.Empty,
-            ["x-dead-letter-routing-key"] = QueueOf(targetType)
-        };
+    /// <summary>The message TTL in milliseconds, for a delayed type.</summary>
+    public string? ExpirationOf(Type messageType) =>
+        _delays.TryGetValue(messageType, out var delay) ? ((long)delay.Delay.TotalMilliseconds).ToString() : null;
+
+    public void Delay(Type delayedType, Type targetType, TimeSpan delay) => _delays[delayedType] = (targetType, delay);
 }
 
 public sealed class RabbitMqConnection(string connectionString) : IDisposable
@@ -84,6 +92,7 @@ public sealed class BusSender(RabbitMqConnection connection, IOptions<BusRoutes>
             properties.Persistent = true;
             properties.ContentType = "application/json";
             properties.Headers = headers;
+            properties.Expiration = routes.Value.ExpirationOf(queueType);
             channel.BasicPublish(string.Empty, queue, properties, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)));
         }
     }
