@@ -1,4 +1,3 @@
-using Core.Antifraud;
 using Core.Locking;
 using Core.RabbitMqTransport;
 using Microsoft.EntityFrameworkCore;
@@ -128,7 +127,7 @@ public class ConsumerTests(TestHost host)
         foreach (var publisherId in new[] { strict, lenient })
         {
             await host.Store(Balance(publisherId, "c-1", 700),
-                new DbFraudReport { Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "red" });
+                TestHost.NewReport(publisherId, "c-1", "red"));
         }
 
         host.TakeMessages<PayrollCreatedEvent>();
@@ -170,7 +169,7 @@ public class ConsumerTests(TestHost host)
         var publisherId = Publisher();
         var payroll = TestHost.NewPayroll(publisherId, "c-1", 600);
         await host.Store(payroll, TestHost.NewPayroll(publisherId, "c-2", 900),
-            new DbFraudReport { Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "red" });
+            TestHost.NewReport(publisherId, "c-1", "red"));
         var filters = Filters();
         filters.FraudLevels = ["red"];
 

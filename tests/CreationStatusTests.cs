@@ -1,4 +1,3 @@
-using Core.Antifraud;
 using Core.Exceptions;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.Model.Enums;
@@ -43,7 +42,7 @@ public class CreationStatusTests(TestHost host)
     public async Task Get_turns_payrolls_off_for_a_red_customer_and_lists_no_gateways_when_none_are_configured()
     {
         var publisherId = host.AddPublisher(x => ((JObject)x["config"]!["publisherSettings"]!).Remove("payrollGateways"));
-        await host.Store(new DbFraudReport { Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "red" });
+        await host.Store(TestHost.NewReport(publisherId, "c-1", "red"));
 
         var status = await host.Send(new CreationStatus.Query(publisherId, "c-1"));
 
@@ -120,7 +119,7 @@ public class CreationStatusTests(TestHost host)
     public async Task MinimumCashback_does_not_apply_to_a_customer_with_a_green_report()
     {
         var publisherId = host.AddPublisher(x => x["config"]!["publisherSettings"]!["minimumCashbackAmount"] = 1_000);
-        await host.Store(new DbFraudReport { Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "green" });
+        await host.Store(TestHost.NewReport(publisherId, "c-1", "green"));
 
         var result = await host.Send(new MinimumCashback.Query(publisherId, "c-1"));
 

@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using Core.Antifraud;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PayrollManagement.ExcelExporter;
 using PublisherBackend.Storage.Models;
@@ -42,7 +41,7 @@ public class ExcelExportTests(TestHost host)
         var publisherId = host.AddPublisher();
         var red = TestHost.NewPayroll(publisherId, "c-1");
         await host.Store(red, TestHost.NewPayroll(publisherId, "c-2"),
-            new DbFraudReport { Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "red", ReferenceId = red.Id });
+            TestHost.NewReport(publisherId, "c-1", "red", red.Id));
 
         var file = await Export(new GetPayrollsPageRequest { FraudLevels = ["red"] }, publisherId);
 

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Core.Antifraud;
 using Core.Exceptions;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;
@@ -86,10 +85,7 @@ public class PayrollCreationTests(TestHost host)
     public async Task Create_is_refused_to_a_customer_with_a_red_fraud_report()
     {
         var publisherId = await PublisherWithBalance(10_000);
-        await host.Store(new DbFraudReport
-        {
-            Id = Guid.NewGuid(), PublisherId = publisherId, Type = FraudReportEntityType.Customer, Value = "c-1", Level = "red", CreatedAt = DateTime.UtcNow
-        });
+        await host.Store(TestHost.NewReport(publisherId, "c-1", "red"));
 
         Assert.Equal("customerBlocked", (await Failure(Create(publisherId, 5_000, PayrollGateway.YooMoney, "4100-1"))).ErrorMessage);
     }

@@ -73,7 +73,7 @@ public class PayrollLifecycleTests(TestHost host)
     public async Task Update_is_blocked_by_fraud_levels(string level, FraudReportEntityType type, PayrollCheckStatus status, bool blocked)
     {
         var payroll = await Stored(TestHost.NewPayroll(_publisherId, "c-1", destination: "wallet-1"));
-        await host.Store(Report(type == FraudReportEntityType.Customer ? "c-1" : "wallet-1", level, payroll.Id, type));
+        await host.Store(TestHost.NewReport(_publisherId, type == FraudReportEntityType.Customer ? "c-1" : "wallet-1", level, payroll.Id, type));
 
         var update = () => Update(payroll.Id, new PayrollUpdateRequest(status));
 
@@ -106,7 +106,7 @@ public class PayrollLifecycleTests(TestHost host)
         var executed = TestHost.NewPayroll(_publisherId, "c-1");
         executed.ExecutedAt = DateTime.UtcNow;
         var violet = TestHost.NewPayroll(_publisherId, "c-2");
-        await host.Store(executed, violet, Report("c-2", "violet", violet.Id, FraudReportEntityType.Customer));
+        await host.Store(executed, violet, TestHost.NewReport(_publisherId, "c-2", "violet", violet.Id));
 
         await host.Run<IPayrollsManager>(m => m.Delete(deleted.Id, _publisherId));
 
@@ -197,9 +197,4 @@ public class PayrollLifecycleTests(TestHost host)
 
     private Task<long> Balance(string customerId) =>
         host.Db(db => db.CustomerBalances.Where(x => x.PublisherId == _publisherId && x.CustomerId == customerId).SumAsync(x => x.Value));
-
-    private DbFraudReport Report(string value, string level, Guid payrollId, FraudReportEntityType type) => new()
-    {
-        Id = Guid.NewGuid(), PublisherId = _publisherId, Type = type, Value = value, Level = level, ReferenceId = payrollId, CreatedAt = DateTime.UtcNow
-    };
 }

@@ -29,9 +29,9 @@ public class PayrollsPageTests(TestHost host) : IAsyncLifetime
         await host.Store(_first, _second, _third, deleted, TestHost.NewPayroll(Guid.NewGuid(), "c-1", 70),
             Statistic("c-1", """{"RUB": 500}""", 10, 1.5f, 20),
             Statistic("c-2", """{"RUB": 100}""", 30, 0.5f, 10),
-            Report(FraudReportEntityType.Customer, "c-2", "red", _second.Id),
-            Report(FraudReportEntityType.Customer, "c-1", "green", _first.Id),
-            Report(FraudReportEntityType.Destination, _third.Destination, "yellow", _third.Id));
+            TestHost.NewReport(_publisherId, "c-2", "red", _second.Id, FraudReportEntityType.Customer),
+            TestHost.NewReport(_publisherId, "c-1", "green", _first.Id, FraudReportEntityType.Customer),
+            TestHost.NewReport(_publisherId, _third.Destination, "yellow", _third.Id, FraudReportEntityType.Destination));
     }
 
     public Task DisposeAsync() => Task.CompletedTask;
@@ -134,10 +134,5 @@ public class PayrollsPageTests(TestHost host) : IAsyncLifetime
     {
         PublisherId = _publisherId, CustomerId = customerId, TotalCashback = cashback, TotalReceiptsCount = receipts,
         LastWeekAverageDayReceiptsCount = average, RewardablePositionsOfTotalPercent = percent
-    };
-
-    private DbFraudReport Report(FraudReportEntityType type, string value, string level, Guid payrollId) => new()
-    {
-        Id = Guid.NewGuid(), PublisherId = _publisherId, Type = type, Value = value, Level = level, ReferenceId = payrollId, CreatedAt = DateTime.UtcNow
     };
 }

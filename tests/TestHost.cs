@@ -1,4 +1,5 @@
 using System.Text;
+using Core.Antifraud;
 using Core.RabbitMqTransport;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -146,6 +147,12 @@ public sealed class TestHost : IAsyncLifetime
         Gateway = gateway,
         CreatedAt = createdAt ?? DateTime.UtcNow,
         UpdatedAt = createdAt ?? DateTime.UtcNow
+    };
+
+    public static DbFraudReport NewReport(Guid publisherId, string value, string level, Guid payrollId = default,
+        FraudReportEntityType type = FraudReportEntityType.Customer) => new()
+    {
+        Id = Guid.NewGuid(), PublisherId = publisherId, Type = type, Value = value, Level = level, ReferenceId = payrollId, CreatedAt = DateTime.UtcNow
     };
 
     private void SaveData() => File.WriteAllText(_dataFile, _data.ToString());
