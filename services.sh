@@ -32,7 +32,7 @@ psql_admin() { $AS_POSTGRES psql -v ON_ERROR_STOP=1 -qtAc "$1"; }
   || psql_admin "CREATE DATABASE payroll OWNER payroll"
 
 # Redis
-redis-cli -h localhost ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 --port 6379 >/dev/null
+redis-cli -h localhost ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 --port 6379 --dir /tmp --save '' >/dev/null
 wait_for Redis "redis-cli -h localhost ping | grep -q PONG"
 
 # RabbitMQ
