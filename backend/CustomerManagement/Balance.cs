@@ -1,6 +1,7 @@
 using Core.RabbitMqTransport;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using PublisherBackend.BalanceCalculation;
 using PublisherBackend.IntegrationEvents;
 using PublisherBackend.Storage;
 
@@ -11,13 +12,10 @@ namespace PublisherBackend.CustomerManagement.Contracts.Balance
     {
         public sealed record Query(string CustomerId, Guid PublisherId, bool GatewayGroup) : IRequest<IReadOnlyDictionary<string, long>>;
 
-        public sealed class QueryHandler(PublisherBackendDbContext dbContext) : IRequestHandler<Query, IReadOnlyDictionary<string, long>>
+        public sealed class QueryHandler(ICustomerBalanceCalculator calculator) : IRequestHandler<Query, IReadOnlyDictionary<string, long>>
         {
             public async Task<IReadOnlyDictionary<string, long>> Handle(Query request, CancellationToken cancellationToken) =>
-                await dbContext.CustomerBalances
-                    .AsNoTracking()
-                    .Where(x => x.PublisherId == request.PublisherId && x.CustomerId == request.CustomerId)
-                    .ToDictionaryAsync(x => x.Currency, x => x.Value, cancellationToken);
+                await calculator.GetCustomerBalance(request.CustomerId, request.PublisherId, request.GatewayGroup);
         }
     }
 }

@@ -2,7 +2,6 @@
 // Russian Standard card validator answer from "platform" of the publisher's section in the stand-in data
 // file (tracks with customerId, currency and createdAt; documents; validation results by customer).
 using MediatR;
-using Newtonsoft.Json.Linq;
 using Platform.Campaign.Management.Contracts.TracksForPublisher;
 using GetByIds = Platform.Receipts.Contracts.Universal.GetByIds;
 using GetTracksPage = Platform.Campaign.Management.Contracts.TracksForPublisher.GetTracksPage;
@@ -39,11 +38,10 @@ public sealed class PlatformStandIn(StubData data) :
 }
 
 /// <summary>Documents are kept by the platform, not per publisher: "platform.documents" of any section.</summary>
-public sealed class ReceiptDocumentsStandIn(StubDataOptions options) : IRequestHandler<GetByIds.Query, IEnumerable<GetByIds.Document>>
+public sealed class ReceiptDocumentsStandIn(StubData data) : IRequestHandler<GetByIds.Query, IEnumerable<GetByIds.Document>>
 {
     public Task<IEnumerable<GetByIds.Document>> Handle(GetByIds.Query request, CancellationToken ct) =>
-        Task.FromResult<IEnumerable<GetByIds.Document>>(JObject.Parse(File.ReadAllText(options.DataFile))
-            .SelectTokens("publishers.*.platform.documents[*]")
+        Task.FromResult<IEnumerable<GetByIds.Document>>(data.ItemsOfAll("platform.documents")
             .Select(x => x.ToObject<GetByIds.Document>()!)
             .Where(x => request.Ids.Contains(x.Id))
             .DistinctBy(x => x.Id)

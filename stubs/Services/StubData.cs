@@ -14,15 +14,16 @@ public class StubDataOptions
 public sealed class StubData(StubDataOptions options)
 {
     /// <summary>The token at the dotted path inside the publisher's section, or null.</summary>
-    public JToken? Get(Guid publisherId, string path)
-    {
-        var data = JObject.Parse(File.ReadAllText(options.DataFile));
-        return data["publishers"]?[publisherId.ToString()]?.SelectToken(path);
-    }
+    public JToken? Get(Guid publisherId, string path) => Load()["publishers"]?[publisherId.ToString()]?.SelectToken(path);
 
     public T? Get<T>(Guid publisherId, string path) =>
         Get(publisherId, path) is { Type: not JTokenType.Null } token ? token.ToObject<T>() : default;
 
     /// <summary>The elements of the array at the path, or none.</summary>
     public IEnumerable<JToken> Items(Guid publisherId, string path) => Get(publisherId, path)?.Children() ?? Enumerable.Empty<JToken>();
+
+    /// <summary>The elements of the array at the path in every publisher's section.</summary>
+    public IEnumerable<JToken> ItemsOfAll(string path) => Load().SelectTokens($"publishers.*.{path}[*]");
+
+    private JObject Load() => JObject.Parse(File.ReadAllText(options.DataFile));
 }
