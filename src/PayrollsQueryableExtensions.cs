@@ -98,13 +98,15 @@ namespace PublisherBackend.PayrollManagement
                     // customer_fr columns null. The white-level IS NULL check below relies on
                     // that. Reports of type 1 are matched on their value against the customer id,
                     // within the same publisher, ignoring soft-deleted rows.
+                    // DISTINCT ON keeps only the newest report per customer, so a payroll is listed once.
                     customerFrJoinStatement
                         = $"""
-                           LEFT JOIN (SELECT level as customer_id_level, value AS customer_id, created_at, publisher_id
+                           LEFT JOIN (SELECT DISTINCT ON (f.value) level as customer_id_level, value AS customer_id, created_at, publisher_id
                                    FROM fraud_reports f
                                           WHERE f.type = 1
                                             AND f.publisher_id = '{request.PublisherId}'
-                                            AND f.deleted_at IS NULL) AS customer_fr
+                                            AND f.deleted_at IS NULL
+                                          ORDER BY f.value, f.created_at DESC) AS customer_fr
                                    ON customer_fr.customer_id = p.customer_id
                                           AND customer_fr.publisher_id = p.publisher_id
                            """;
@@ -136,11 +138,12 @@ namespace PublisherBackend.PayrollManagement
                     // the payroll destination.
                     destinationFrJoinStatement
                         = $"""
-                           LEFT JOIN (SELECT level as destination_level, value AS destination, created_at, publisher_id
+                           LEFT JOIN (SELECT DISTINCT ON (f.value) level as destination_level, value AS destination, created_at, publisher_id
                                    FROM fraud_reports f
                                           WHERE f.type = 2
                                             AND f.publisher_id = '{request.PublisherId}'
-                                            AND f.deleted_at IS NULL) AS destination_fr
+                                            AND f.deleted_at IS NULL
+                                          ORDER BY f.value, f.created_at DESC) AS destination_fr
                                    ON destination_fr.destination = p.destination
                                           AND destination_fr.publisher_id = p.publisher_id
                            """;

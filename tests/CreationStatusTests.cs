@@ -39,6 +39,17 @@ public class CreationStatusTests(TestHost host)
     }
 
     [Fact]
+    public async Task Get_lists_SolarStaff_unmet_for_a_customer_SolarStaff_does_not_know()
+    {
+        var status = await host.Send(new CreationStatus.Query(host.AddPublisher(), "c-1"));
+
+        Assert.Equal(8, status.Gateways.Count);
+        var accountStatus = status.Gateways.Single(x => x.Type == PayrollGateway.SolarStaff).Rules.AdditionalRequirements!["accountstatus"]!;
+        Assert.Equal(JTokenType.Null, accountStatus["status"]!.Type);
+        Assert.False(accountStatus.Value<bool>("issatisfied"));
+    }
+
+    [Fact]
     public async Task Get_turns_payrolls_off_for_a_red_customer_and_lists_no_gateways_when_none_are_configured()
     {
         var publisherId = host.AddPublisher(x => ((JObject)x["config"]!["publisherSettings"]!).Remove("payrollGateways"));

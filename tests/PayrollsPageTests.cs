@@ -5,7 +5,7 @@ using static PublisherBackend.PayrollManagement.GetPayrollsPageRequest;
 
 namespace PublisherBackend.PayrollManagement.Tests;
 
-/// <summary>The list page and the count, on three payrolls of one publisher with statistics and fraud reports.</summary>
+/// <summary>The list page and the count, on three payrolls of one publisher with statistics and fraud reports (c-1's newest is green).</summary>
 [Collection(nameof(PayrollCollection))]
 public class PayrollsPageTests(TestHost host) : IAsyncLifetime
 {
@@ -24,13 +24,15 @@ public class PayrollsPageTests(TestHost host) : IAsyncLifetime
         _second.CheckedAt = start.AddMinutes(10); _second.CheckStatus = PayrollCheckStatus.Disapproved;
         _second.Currency = "EUR";
         _third.Currency = "USD";
+        var olderRed = TestHost.NewReport(_publisherId, "c-1", "red");
+        olderRed.CreatedAt = start;
         var deleted = TestHost.NewPayroll(_publisherId, "c-1", 50);
         deleted.DeletedAt = DateTime.UtcNow;
         await host.Store(_first, _second, _third, deleted, TestHost.NewPayroll(Guid.NewGuid(), "c-1", 70),
             Statistic("c-1", """{"RUB": 500}""", 10, 1.5f, 20),
             Statistic("c-2", """{"RUB": 100}""", 30, 0.5f, 10),
             TestHost.NewReport(_publisherId, "c-2", "red", _second.Id, FraudReportEntityType.Customer),
-            TestHost.NewReport(_publisherId, "c-1", "green", _first.Id, FraudReportEntityType.Customer),
+            TestHost.NewReport(_publisherId, "c-1", "green", _first.Id, FraudReportEntityType.Customer), olderRed,
             TestHost.NewReport(_publisherId, _third.Destination, "yellow", _third.Id, FraudReportEntityType.Destination));
     }
 
@@ -82,6 +84,7 @@ public class PayrollsPageTests(TestHost host) : IAsyncLifetime
     [InlineData(new[] { "red" }, null, "2")]
     [InlineData(new[] { "white" }, null, "3")]
     [InlineData(new[] { "red", "white" }, null, "3,2")]
+    [InlineData(new[] { "green", "red" }, null, "2,1")]
     [InlineData(null, new[] { "yellow" }, "3")]
     [InlineData(new[] { "green" }, new[] { "white" }, "1")]
     public async Task Get_filters_by_customer_and_destination_fraud_levels(string[] levels, string[] destinationLevels, string expected)

@@ -1,3 +1,4 @@
+using Core.Exceptions;
 using GetFreelancerQuery = PublisherBackend.SolarStaff.Contracts.Freelancer.GetFromRemote.Query;
 
 namespace PublisherBackend.PayrollManagement.PayrollCreationStatus.GetAdditionalRequirements.SolarStaff;
@@ -20,7 +21,15 @@ public class QueryHandler : IRequestHandler<Query, Result>
 
     public async Task<Result> Handle(Query request, CancellationToken cancellationToken)
     {
-        var worker = await _mediator.Send(new GetFreelancerQuery(request.PublisherId, request.CustomerId), cancellationToken);
-        return new Result(new CustomerAccountStatus(worker.Status));
+        try
+        {
+            var worker = await _mediator.Send(new GetFreelancerQuery(request.PublisherId, request.CustomerId), cancellationToken);
+            return new Result(new CustomerAccountStatus(worker.Status));
+        }
+        catch (NotFoundException)
+        {
+            // No SolarStaff account yet: no status, so the requirement is unmet.
+            return new Result(new CustomerAccountStatus(null!));
+        }
     }
 }
