@@ -16,9 +16,7 @@ public sealed class SignatureProcessor(string secretKey)
 
     public void Sign(ref JObject @params) => @params[SignatureField] = Compute(@params);
 
-    public bool Verify(JObject body) =>
-        body.Value<string>(SignatureField) is { } signature
-        && CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(signature), Encoding.UTF8.GetBytes(Compute(body)));
+    public bool Verify(JObject body) => body.Value<string>(SignatureField) == Compute(body);
 
     private string Compute(JObject @params)
     {

@@ -72,7 +72,7 @@ public class PayrollsExcelExporter : BaseExcelExporter<GetPayrollsPageRequest, P
         }
 
         // The publisher filter from the argument is applied on top of the request filters, so rows
-        // from another publisher never reach the file even if request.PublisherId differs.
+        // from another publisher never reach the file.
         var payrolls = await queryable
             .Where(x => x.PublisherId == publisherId)
             .ToListAsync(ct);

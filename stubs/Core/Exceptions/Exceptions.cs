@@ -14,15 +14,14 @@ public class NotFoundException : Exception
     }
 }
 
-/// <summary>A request that is not valid; Failure names the field when one is known.</summary>
+/// <summary>A request that is not valid.</summary>
 public class NotValidException : Exception
 {
     public NotValidException(string message) : base(message)
     {
     }
 
-    public NotValidException(ValidationFailure failure) : base($"{failure.PropertyName}: {failure.ErrorMessage}") =>
-        Failure = failure;
-
-    public ValidationFailure? Failure { get; }
+    public NotValidException(ValidationFailure failure) : base($"{failure.PropertyName}: {failure.ErrorMessage}")
+    {
+    }
 }

@@ -8,7 +8,6 @@ public static class BatchExtensions
     /// <summary>Streams the query once and hands out its rows in arrays of at most batchSize.</summary>
     public static async IAsyncEnumerable<T[]> BatchAsync<T>(this IQueryable<T> source, uint batchSize)
     {
-        ArgumentOutOfRangeException.ThrowIfZero(batchSize);
         var batch = new List<T>((int)batchSize);
         await foreach (var item in source.AsAsyncEnumerable())
         {
