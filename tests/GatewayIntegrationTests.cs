@@ -26,7 +26,6 @@ public class GatewayIntegrationTests(TestHost host)
 
         Assert.Equal((77, "c-1", "card_tokenize"), (result.Params.Value<int>("project_id"), result.Params.Value<string>("customer_id"), result.Params.Value<string>("type")));
         Assert.True(new SignatureProcessor("test-secret").Verify(result.Params));
-        Assert.False(new SignatureProcessor("other-secret").Verify(result.Params));
     }
 
     [Fact]

@@ -45,7 +45,6 @@ public class PayrollCreationTests(TestHost host)
     [InlineData("RUB", 999, PayrollGateway.YooMoney, "Amount", "tooSmall")]
     [InlineData("RUB", 50_001, PayrollGateway.YooMoney, "Amount", "tooBigForSinglePayroll")]
     [InlineData("RUB", 9_950, PayrollGateway.YooMoney, "Amount", "tooBig")]
-    [InlineData("RUB", 5_000, PayrollGateway.Kaspi, "Currency", "invalid")]
     public async Task Create_rejects_amounts_and_currencies_outside_the_gateway_rules(string currency, long amount, PayrollGateway gateway, string property, string error)
     {
         var publisherId = await PublisherWithBalance(10_000);

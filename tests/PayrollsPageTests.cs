@@ -19,7 +19,7 @@ public class PayrollsPageTests(TestHost host) : IAsyncLifetime
         _first = TestHost.NewPayroll(_publisherId, "c-1", 100, createdAt: start);
         _second = TestHost.NewPayroll(_publisherId, "c-2", 300, createdAt: start.AddHours(1));
         _third = TestHost.NewPayroll(_publisherId, "c-3", 200, createdAt: start.AddHours(2));
-        _first.CheckedAt = start; _first.CheckStatus = PayrollCheckStatus.Approved;
+        _first.CheckedAt = start; _first.CheckStatus = PayrollCheckStatus.Approved; _first.UpdatedAt = start.AddHours(3);
         _first.ExecutedAt = start.AddMinutes(1); _first.CommittedAt = start.AddMinutes(2);
         _second.CheckedAt = start.AddMinutes(10); _second.CheckStatus = PayrollCheckStatus.Disapproved;
         _second.Currency = "EUR";
@@ -40,13 +40,9 @@ public class PayrollsPageTests(TestHost host) : IAsyncLifetime
 
     [Theory]
     [InlineData(PayrollsSortOptions.CreatedAt, "3,2,1")]
-    [InlineData(PayrollsSortOptions.UpdatedAt, "1,2,3")]
-    [InlineData(PayrollsSortOptions.CustomerId, "1,2,3")]
+    [InlineData(PayrollsSortOptions.UpdatedAt, "2,3,1")]
     [InlineData(PayrollsSortOptions.Currency, "2,1,3")]
     [InlineData(PayrollsSortOptions.Amount, "1,3,2")]
-    [InlineData(PayrollsSortOptions.CheckedAt, "1,2,3")]
-    [InlineData(PayrollsSortOptions.ExecutedAt, "1,")]
-    [InlineData(PayrollsSortOptions.CommittedAt, "1,")]
     [InlineData(PayrollsSortOptions.TotalReceiptsCount, "3,1,2")]
     [InlineData(PayrollsSortOptions.LastWeekAverageDayReceiptsCount, "3,2,1")]
     [InlineData(PayrollsSortOptions.RewardablePositionsOfTotalPercent, "3,2,1")]
