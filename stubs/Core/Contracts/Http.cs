@@ -1,8 +1,4 @@
-// Replacement of the maker's Core.Contracts.Http and Core.Storage.EntityFrameworkCore.Http
-// (not available here): paging and sorting options of list requests, applied to EF queries.
-using System.Linq.Expressions;
-using Core.Contracts.Http;
-
+// Replacement of the maker's Core.Contracts.Http (not available here): paging and sorting options of list requests.
 namespace Core.Contracts.Http
 {
     public enum SortOptionsDirection
@@ -20,34 +16,5 @@ namespace Core.Contracts.Http
         uint MinPageCount { get; }
         uint MaxPageCount { get; }
         uint DefaultPageCount { get; }
-    }
-}
-
-namespace Core.Storage.EntityFrameworkCore.Http
-{
-    public interface IQueryableSortOptions<T, TSort>
-    {
-        TSort SortBy { get; }
-        SortOptionsDirection? SortDirection { get; }
-        IOrderedQueryable<T> SortQueryable(IQueryable<T> source);
-    }
-
-    public static class QueryableOptionsExtensions
-    {
-        public static IOrderedQueryable<T> OrderByWithOrderDirection<T, TKey>(
-            this IQueryable<T> source, Expression<Func<T, TKey>> keySelector, SortOptionsDirection direction) =>
-            direction == SortOptionsDirection.Descending
-                ? source.OrderByDescending(keySelector)
-                : source.OrderBy(keySelector);
-
-        public static IQueryable<T> SortWithOptions<T, TSort>(this IQueryable<T> source, IQueryableSortOptions<T, TSort> options) =>
-            options.SortQueryable(source);
-
-        /// <summary>The page size is the requested one, or the default, kept within the min and max counts.</summary>
-        public static IQueryable<T> PageWithOptions<T>(this IQueryable<T> source, IPagingOptions options)
-        {
-            var count = Math.Clamp(options.PageCount ?? options.DefaultPageCount, options.MinPageCount, options.MaxPageCount);
-            return source.Skip((int)(options.Page * count)).Take((int)count);
-        }
     }
 }
