@@ -23,7 +23,7 @@ public sealed record MobilePayrollCreationRequest(
                 .LessThanOrEqualTo(1_200_000)
                 .WithMessage("tooBig");
             // The 12-character length check applies only when the value starts with "+"; the
-            // empty, minimum-length and digits-only checks apply to every value.
+            // empty, minimum-length and digits-only checks (after that "+") apply to every value.
             RuleFor(x => x.Phone)
                 .Length(12)
                 .When(x => x.Phone?.StartsWith("+") ?? false)
@@ -32,7 +32,7 @@ public sealed record MobilePayrollCreationRequest(
                 .WithMessage("missing")
                 .MinimumLength(11)
                 .WithMessage("invalid")
-                .Matches("^[\\d]+$")
+                .Matches("^\\+?[\\d]+$")
                 .WithMessage("mustBeNumber");
             // An all-zero Guid fails this check as well as a missing one.
             RuleFor(x => x.PublisherId)

@@ -128,6 +128,8 @@ public class PayrollCreationTests(TestHost host)
         var stored = await host.Db(db => db.Payrolls.SingleAsync(x => x.Id == payroll.Id));
         Assert.Equal((5L, 9L), (JObject.Parse(stored.DestinationProperties!).Value<long>("WorkerId"), JObject.Parse(stored.DestinationProperties!).Value<long>("FreelancerId")));
         Assert.Equal("notSupported", (await Failure(Create(publisherId, 2_000, PayrollGateway.SolarStaff, """{"type":"card","id":"card-2"}"""))).ErrorMessage);
+        Assert.Equal("notSupported", (await Failure(Create(publisherId, 2_000, PayrollGateway.SolarStaff, """{"type":"paypal","id":"card-1"}"""))).ErrorMessage);
+        Assert.Equal("notSupported", (await Failure(Create(publisherId, 2_000, PayrollGateway.SolarStaff, "card-1"))).ErrorMessage);
         host.ChangePublisher(publisherId, x => x["solarStaff"]!["c-1"]!["status"] = "Blocked");
         Assert.Equal("isBlocked", (await Failure(Create(publisherId, 2_000, PayrollGateway.SolarStaff, card))).ErrorMessage);
     }
@@ -143,6 +145,16 @@ public class PayrollCreationTests(TestHost host)
         using var aes = Aes.Create();
         aes.Key = Convert.FromBase64String(host.Services.GetRequiredService<IConfiguration>()["Aes:Key"]!);
         Assert.Equal("2200123412341234", Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(parts[0]), Convert.FromBase64String(parts[1]))));
+    }
+
+    [Fact]
+    public async Task Create_through_ECommPay_pays_to_the_customer_when_no_destination_is_given()
+    {
+        var publisherId = await PublisherWithBalance(10_000);
+
+        var payroll = await Create(publisherId, 2_000, PayrollGateway.EcommPay, "");
+
+        Assert.Equal("c-1", (await host.Db(db => db.Payrolls.SingleAsync(x => x.Id == payroll.Id))).Destination);
     }
 
     [Fact]
@@ -190,6 +202,8 @@ public class PayrollCreationTests(TestHost host)
             m.CreatePayrollAsync(new MobilePayrollCreationRequest("c-1", 0, "+7900123456a", publisherId), publisherId)))).Errors;
 
         Assert.Equal(["invalid", "mustBeNumber"], errors.Select(x => x.ErrorMessage).Order());
+        Assert.Equal("9001234567", (await host.Run<IPayrollsManager, PayrollDto>(m =>
+            m.CreatePayrollAsync(new MobilePayrollCreationRequest("c-1", 1_000, "+79001234567", publisherId), publisherId))).Destination);
     }
 
     private async Task<Guid> PublisherWithBalance(long balance, Action<JObject> configure = null)
@@ -202,7 +216,7 @@ public class PayrollCreationTests(TestHost host)
     private Task<PayrollDto> Create(Guid publisherId, long amount, PayrollGateway gateway, string destination, string currency = "RUB", int? pendingId = null) =>
         host.Send(new PayrollCreationRequest(publisherId)
         {
-            PublisherId = publisherId, CustomerId = "c-1", Currency = currency, Amount = amount, Destination = destination, Gateway = gateway,
+            CustomerId = "c-1", Currency = currency, Amount = amount, Destination = destination, Gateway = gateway,
             QiwiCardPanPendingPayrollId = pendingId
         });
 

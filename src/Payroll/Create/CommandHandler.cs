@@ -166,11 +166,11 @@ public class CommandHandler : IRequestHandler<PayrollCreationRequest, PayrollDto
             request.Gateway = cfg.First(x => x.Currency == request.Currency).Default;
         }
 
-        // This gateway sends to the customer id when no destination is given. Request.Destination
-        // is updated, but the local destination already holds this fallback.
+        // This gateway sends to the customer id when no destination is given, also when it is
+        // empty, so both request.Destination and the local destination take it.
         if (request.Gateway == PayrollGateway.EcommPay && string.IsNullOrEmpty(request.Destination))
         {
-            request.Destination = request.CustomerId;
+            destination = request.Destination = request.CustomerId;
         }
         
         var gatewaysSettings = await _mediator.Send(

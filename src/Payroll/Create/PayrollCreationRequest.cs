@@ -15,7 +15,7 @@ public record PayrollCreationRequest(Guid PublisherId) : IRequest<PayrollDto>
     /// Serialized into the payroll's Properties.
     /// </summary>
     public PayrollProperties Cards { get; set; }
-    public Guid PublisherId { get; set; }
+    public Guid PublisherId { get; set; } = PublisherId;
     /// <summary>
     /// Required when Gateway is QiwiCardPan.
     /// </summary>

@@ -145,8 +145,16 @@ public class Validator : AbstractValidator<PayrollCreationRequest>
                 RuleFor(x => x.Destination).MustAsync(async (request, x, ct) =>
                 {
                     // Destination for this gateway is a JSON object carrying a Type and an Id, not
-                    // a plain account number.
-                    var serialized = JsonConvert.DeserializeObject<Destination>(x);
+                    // a plain account number; anything else is not payable.
+                    Destination serialized;
+                    try
+                    {
+                        serialized = JsonConvert.DeserializeObject<Destination>(x);
+                    }
+                    catch (JsonException)
+                    {
+                        return false;
+                    }
                     var response =
                         await mediator.Send(new FreelancerPayoutQuery(request.PublisherId, request.CustomerId), ct);
                     // When the payout lookup fails, the destination is rejected rather than
@@ -156,10 +164,10 @@ public class Validator : AbstractValidator<PayrollCreationRequest>
                         return false;
                     }
 
-                    // Only the five listed destination types are recognised; any other Type makes
-                    // this rule throw instead of failing with a message. An id not found in the
-                    // matching list gives null, which counts as not payable.
-                    var isPayable = serialized.Type switch
+                    // Only the five listed destination types are recognised; any other Type, or
+                    // none, gives null, as does an id not found in the matching list, and null
+                    // counts as not payable.
+                    var isPayable = serialized?.Type switch
                     {
                         "card" => response.Result.Cards
                             .FirstOrDefault(p => p.Id == serialized.Id)?.IsPayable,
@@ -171,7 +179,7 @@ public class Validator : AbstractValidator<PayrollCreationRequest>
                             .FirstOrDefault(p => p.Id == serialized.Id)?.IsPayable,
                         "walletWebMoney" => response.Result
                             ?.WalletWebMoney.FirstOrDefault(p => p.Id == serialized.Id)?.IsPayable,
-                        _ => throw new ArgumentOutOfRangeException()
+                        _ => null
                     };
 
                     return isPayable ?? false;
@@ -213,7 +221,7 @@ public class Validator : AbstractValidator<PayrollCreationRequest>
                     // a 100 payout with 900 already paid this month and a monthly limit of 1000,
                     // the total is exactly 1000 and passes; 901 already paid fails.
                     var now = DateTime.UtcNow;
-                    var monthStart = new DateTime(now.Year, now.Month, 1).ToUniversalTime();
+                    var monthStart = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
                     return (await mediator.Send(new CustomerAmountQuery(
                                 request.PublisherId,
                                 request.CustomerId,
@@ -234,7 +242,7 @@ public class Validator : AbstractValidator<PayrollCreationRequest>
                     // The year window runs from 1 January of the current year up to now. It uses
                     // the same sum-plus-request rule as the monthly check.
                     var now = DateTime.UtcNow;
-                    var yearStart = new DateTime(now.Year, 1, 1).ToUniversalTime();
+                    var yearStart = new DateTime(now.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     return (await mediator.Send(new CustomerAmountQuery(
                                 request.PublisherId,
                                 request.CustomerId,
