@@ -57,14 +57,15 @@ public class ConsumerTests(TestHost host)
     [InlineData("CymelioPayrollGenerationStrategy", "c-2", null)]
     public async Task Each_strategy_pays_the_whole_balance_to_its_destination(string strategy, string customerId, string destination)
     {
-        // Cymelio finds cards across publishers, so each case has a customer of its own.
+        // Each case has a customer of its own; the card it holds under another publisher is not its destination.
         var customer = customerId == "c-1" ? $"c-{Guid.NewGuid():N}" : customerId;
         var publisherId = Publisher(x => x["config"]!["payrollManagement"]!["payrollGenerateStrategy"] = JArray.Parse($$"""[ { "currency": "RUB", "strategy": "{{strategy}}" } ]"""));
         var cardholder = customerId == "c-1" ? customer : "c-1";
         await host.Store(Balance(publisherId, customer, 700),
             new DbCustomerRegistration { Id = Guid.NewGuid(), PublisherId = publisherId, CustomerId = cardholder, PayrollDestination = "wallet-1" },
             new DbCustomerCard { Id = Guid.NewGuid(), PublisherId = publisherId, CustomerId = cardholder, Type = CustomerCardType.RussianStandard, Number = "2200000000000001" },
-            new DbCustomerCard { Id = Guid.NewGuid(), PublisherId = publisherId, CustomerId = cardholder, Type = CustomerCardType.Psb, Number = "5500000000000002" });
+            new DbCustomerCard { Id = Guid.NewGuid(), PublisherId = publisherId, CustomerId = cardholder, Type = CustomerCardType.Psb, Number = "5500000000000002" },
+            new DbCustomerCard { Id = Guid.NewGuid(), PublisherId = Guid.NewGuid(), CustomerId = cardholder, Type = CustomerCardType.RussianStandard, Number = "2200000000000009" });
 
         Assert.Equal(BusConsumingResult.Ack, await Consume(publisherId, customer));
 
@@ -76,7 +77,7 @@ public class ConsumerTests(TestHost host)
     [Fact]
     public async Task ByReceiptsCashback_makes_one_payroll_per_unpaid_validated_receipt()
     {
-        var (paid, unpaid, unvalidated) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var (paid, unpaid, unvalidated, plain) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var publisherId = Publisher(x =>
         {
             x["config"]!["payrollManagement"]!["payrollGenerateStrategy"] = JArray.Parse("""[ { "currency": "RUB", "strategy": "ByReceiptsCashbackPayrollGenerationStrategy" } ]""");
@@ -84,7 +85,7 @@ public class ConsumerTests(TestHost host)
                 {
                   "tracks": [
                     { "customerId": "c-1", "currency": "RUB", "createdAt": "{{DateTime.UtcNow.AddDays(-1):O}}",
-                      "trackReceipts": [ { "documentId": "{{unpaid}}", "cashback": 300 }, { "documentId": "{{paid}}", "cashback": 100 } ],
+                      "trackReceipts": [ { "documentId": "{{unpaid}}", "cashback": 300 }, { "documentId": "{{paid}}", "cashback": 100 }, { "documentId": "{{plain}}", "cashback": 200 } ],
                       "trackReceiptItems": [ { "documentId": "{{unpaid}}", "position": 1, "cashback": 50 }, { "documentId": "{{unvalidated}}", "position": 0, "cashback": 40 } ] },
                     { "customerId": "c-1", "currency": "RUB", "createdAt": "{{DateTime.UtcNow.AddDays(-20):O}}",
                       "trackReceipts": [ { "documentId": "{{Guid.NewGuid()}}", "cashback": 900 } ] }
@@ -92,12 +93,14 @@ public class ConsumerTests(TestHost host)
                   "documents": [
                     { "id": "{{unpaid}}", "createdAt": "2026-12-01T10:00:00Z", "total": 5000, "items": [ { "total": 1000 }, { "total": 4000 } ] },
                     { "id": "{{paid}}", "createdAt": "2026-12-01T10:00:00Z", "total": 700, "items": [] },
-                    { "id": "{{unvalidated}}", "createdAt": "2026-12-01T10:00:00Z", "total": 900, "items": [ { "total": 900 } ] }
+                    { "id": "{{unvalidated}}", "createdAt": "2026-12-01T10:00:00Z", "total": 900, "items": [ { "total": 900 } ] },
+                    { "id": "{{plain}}", "createdAt": "2026-12-01T10:00:00Z", "total": 800, "items": [ { "total": 800 } ] }
                   ],
                   "validationResults": [
                     { "customerId": "c-1", "documentId": "{{unpaid}}", "validationResult": { "isValid": true, "fCheck": "fn=1" } },
                     { "customerId": "c-1", "documentId": "{{paid}}", "validationResult": { "isValid": true, "fCheck": "fn=2" } },
-                    { "customerId": "c-1", "documentId": "{{unvalidated}}", "validationResult": { "isValid": false } }
+                    { "customerId": "c-1", "documentId": "{{unvalidated}}", "validationResult": { "isValid": false } },
+                    { "customerId": "c-1", "documentId": "{{plain}}", "validationResult": { "isValid": true, "fCheck": "fn=3" } }
                   ]
                 }
                 """);
@@ -108,11 +111,12 @@ public class ConsumerTests(TestHost host)
 
         Assert.Equal(BusConsumingResult.Ack, await Consume(publisherId, "c-1"));
 
-        var created = Assert.Single(await host.Db(db => db.Payrolls.Include(x => x.PayrollDocument).Where(x => x.PublisherId == publisherId && x.Id != earlier.Id).ToListAsync()));
-        Assert.Equal((350L, unpaid), (created.Amount, created.PayrollDocument!.DocumentId));
-        var properties = JObject.Parse(created.DestinationProperties!);
+        var created = await host.Db(db => db.Payrolls.Include(x => x.PayrollDocument).Where(x => x.PublisherId == publisherId && x.Id != earlier.Id).OrderBy(x => x.Amount).ToListAsync());
+        Assert.Equal([(200L, plain), (350L, unpaid)], created.Select(x => (x.Amount, x.PayrollDocument!.DocumentId)));
+        var properties = JObject.Parse(created[1].DestinationProperties!);
         Assert.Equal((5000L, 4000L, "fn=1"), (properties.Value<long>("Total"), properties.Value<long>("CashbackAmount"), properties.Value<string>("FCheck")));
-        Assert.Equal(650, await host.Db(db => db.CustomerBalances.Where(x => x.PublisherId == publisherId).SumAsync(x => x.Value)));
+        Assert.Equal(0L, JObject.Parse(created[0].DestinationProperties!).Value<long>("CashbackAmount"));
+        Assert.Equal(450, await host.Db(db => db.CustomerBalances.Where(x => x.PublisherId == publisherId).SumAsync(x => x.Value)));
     }
 
     [Fact]

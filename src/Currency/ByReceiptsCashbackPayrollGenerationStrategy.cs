@@ -165,7 +165,7 @@ namespace PublisherBackend.PayrollManagement.Currency
                             documentPropertiesLookup[documentId].CreatedAt,
                             documentPropertiesLookup[documentId].Total,
                             CashbackAmount = documentPropertiesLookup[documentId].Items
-                                .Where(item => cashbackItemsByReceipts[documentId].Contains(item.Key))
+                                .Where(item => cashbackItemsByReceipts.GetValueOrDefault(documentId)?.Contains(item.Key) == true)
                                 .Sum(x => x.Value),
                             FCheck = receiptsValidationResultsLookup[documentId].RusskiyStandartCard.FCheck
                         }),

@@ -25,9 +25,10 @@ namespace PublisherBackend.PayrollManagement.Currency
         protected override async Task<IReadOnlyCollection<DbPayroll>?> GeneratePayrollInner(
             string customerId, Guid publisherId, PayrollGateway gateway, KeyValuePair<string, long> balance)
         {
-            // Looks up the card by customer only, across publishers; SingleOrDefaultAsync throws
-            // if the customer has more than one such card.
+            // Looks up the card of this publisher's customer; SingleOrDefaultAsync throws if the
+            // customer has more than one such card there.
             var customerCard = await DbContext.CustomerCards
+                .Where(x => x.PublisherId == publisherId)
                 .Where(x => x.CustomerId == customerId && x.Type == CustomerCardType.RussianStandard)
                 .Select(x => x.Number)
                 .SingleOrDefaultAsync();

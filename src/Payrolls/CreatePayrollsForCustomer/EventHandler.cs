@@ -210,9 +210,9 @@ public sealed class EventHandler : IBusConsumer<EventIn>
             {
                 foreach (var payroll in payrolls)
                 {
-                    // Only payouts within the ceiling are marked as checked here; larger ones keep
-                    // their default check status.
-                    if (isModerated && payroll.Amount <= settings.MaximumPayrollWithdrawalAmount)
+                    // Only payouts whose total (amount plus commission) is within the ceiling are
+                    // marked as checked here; larger ones keep their default check status.
+                    if (isModerated && payroll.GetTotalAmount <= settings.MaximumPayrollWithdrawalAmount)
                     {
                         payroll.CheckedAt = DateTime.UtcNow;
                         payroll.CheckStatus = PayrollCheckStatus.Manual;
@@ -265,9 +265,8 @@ public sealed class EventHandler : IBusConsumer<EventIn>
         }
         else if (isModerated)
         {
-            // This filter uses the total amount, while the check-status filter above uses the
-            // plain amount, so a payout near the ceiling may be marked as checked yet publish no
-            // event.
+            // The same total-amount ceiling as the check-status filter above, so every payout
+            // marked as checked is published.
             var events = notEnqueuedPayrolls
                 .Where(x => x.GetTotalAmount <= settings.MaximumPayrollWithdrawalAmount)
                 .Select(x => new PayrollCreatedEvent(
