@@ -563,9 +563,11 @@ public class PayrollsManager : IPayrollsManager
 
     private async Task ChangeCommitmentStatus(DbPayroll entity, PayrollCommitmentStatus newCommitmentStatus, Guid publisherId)
     {
-        // None is not a valid target, and an approved commitment is final. A Disapproved
-        // commitment can still be changed to Approved here.
-        if (newCommitmentStatus == PayrollCommitmentStatus.None || entity.CommitmentStatus == PayrollCommitmentStatus.Approved)
+        // None is not a valid target, an approved commitment is final, and a Disapproved one is
+        // not disapproved (and refunded) twice. A Disapproved commitment can still be changed to
+        // Approved here.
+        if (newCommitmentStatus == PayrollCommitmentStatus.None || entity.CommitmentStatus == PayrollCommitmentStatus.Approved
+            || entity.CommitmentStatus == newCommitmentStatus)
         {
             throw new InvalidPayrollCommitmentStatusException();
         }

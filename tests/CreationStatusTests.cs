@@ -23,9 +23,10 @@ public class CreationStatusTests(TestHost host)
             x["solarStaff"] = JObject.Parse("""{ "c-1": { "workerId": 1, "freelancerId": 2, "status": "Verified" } }""");
         });
         await host.Store(new DbCustomerBalance { PublisherId = publisherId, CustomerId = "c-1", Currency = "RUB", Value = 8_000 },
-            TestHost.NewPayroll(publisherId, "c-1", 1_500));
+            TestHost.NewPayroll(publisherId, "c-1", 1_500),
+            TestHost.NewPayroll(publisherId, "c-1", 700, createdAt: new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddHours(-4)));
 
-        var status = await host.Send(new CreationStatus.Query(publisherId, "c-1"));
+        var status = await TestHost.InTimeZone("Asia/Tokyo", () => host.Send(new CreationStatus.Query(publisherId, "c-1")));
 
         Assert.True(status.GlobalRules.IsPayrollAllowed);
         Assert.Null(status.GlobalRules.CustomerPhoneRequired);

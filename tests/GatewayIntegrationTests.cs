@@ -64,12 +64,12 @@ public class GatewayIntegrationTests(TestHost host)
     {
         var options = host.Services.GetRequiredService<IOptions<QiwiCardKzWidgetLinkOptions>>().Value;
 
-        var link = await host.Send(new QiwiCardKZ.GetQiwiWidgetLink.Query("https://shop.local/done?order=42", new() { ["lang"] = "ru" }));
+        var link = await host.Send(new QiwiCardKZ.GetQiwiWidgetLink.Query("https://shop.local/done?order=42&note=a b", new() { ["lang"] = "ru" }));
 
         var query = HttpUtility.ParseQueryString(new Uri(link.WidgetLink).Query);
         Assert.StartsWith(options.Url + "/form?", link.WidgetLink);
         Assert.Equal((options.AgentId, link.PendingPayrollId.ToString()), (query["agentId"], query["requestId"]));
-        Assert.Equal("https://shop.local/done?order=42&lang=ru", query["agentCallbackUrl"]);
+        Assert.Equal("https://shop.local/done?order=42&note=a%20b&lang=ru", query["agentCallbackUrl"]);
         var data = $"{link.PendingPayrollId};{options.AgentId};{query["agentCallbackUrl"]}";
         Assert.Equal(Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(options.AgentSecretKey), Encoding.UTF8.GetBytes(data))), query["agentSign"]);
     }

@@ -51,6 +51,7 @@ public class PayrollLifecycleTests(TestHost host)
         Assert.Equal(PayrollPageItemStatus.Rejected, (await Update(rejected.Id, new PayrollUpdateRequest(PayrollCommitmentStatus.Rejected))).Status);
         Assert.Equal(PayrollPageItemStatus.Paid, (await Update(paid.Id, new PayrollUpdateRequest(PayrollCommitmentStatus.Paid))).Status);
         await Assert.ThrowsAsync<ValidationException>(() => Update(paid.Id, new PayrollUpdateRequest(PayrollCommitmentStatus.Rejected)));
+        await Assert.ThrowsAsync<ValidationException>(() => Update(rejected.Id, new PayrollUpdateRequest(PayrollCommitmentStatus.Rejected)));
 
         Assert.Equal(1_020, await Balance("c-1"));
     }

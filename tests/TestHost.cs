@@ -135,6 +135,23 @@ public sealed class TestHost : IAsyncLifetime
         }
     }
 
+    /// <summary>Runs the call with the process's local time zone set to the given one, as on a server outside UTC.</summary>
+    public static async Task<T> InTimeZone<T>(string timeZone, Func<Task<T>> call)
+    {
+        var previous = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", timeZone);
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            return await call();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", previous);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
     public static DbPayroll NewPayroll(Guid publisherId, string customerId, long amount = 1_000, string destination = null,
         PayrollGateway gateway = PayrollGateway.YooMoney, DateTime? createdAt = null) => new()
     {

@@ -22,17 +22,14 @@ public sealed class QueryHandler : IRequestHandler<Query, Result>
         CancellationToken cancellationToken)
     {
         var storageKey = ActiveCardTokenKeyFactory.Get(request.PublisherId, request.CustomerId);
-        var activeCardToken = await _database.StringGetAsync(storageKey);
+        // Read and deleted in one step, so two concurrent callers cannot both get the token.
+        var activeCardToken = await _database.StringGetDeleteAsync(storageKey);
         
         // A missing or empty value is reported as not-found rather than an empty token.
         if (activeCardToken.IsNullOrEmpty)
         {
             throw new NotFoundException();
         }
-        
-        // Deleted only after a successful read; two concurrent callers may both read the token
-        // before either deletes it.
-        await _database.KeyDeleteAsync(storageKey);
         
         return new Result(activeCardToken);
     }

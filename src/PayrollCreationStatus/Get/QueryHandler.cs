@@ -92,8 +92,8 @@ public class QueryHandler : IRequestHandler<Query, ResultElement>
         // Month and year windows start at midnight on the first day of the current UTC month and
         // year and end now. For example, at 15 March 10:00 UTC the monthly window is 1 March 00:00
         // to 15 March 10:00.
-        var firstDayOfMonth = new DateTime(currentDate.Year, currentDate.Month, 1).ToUniversalTime();
-        var firstDayOfYar = new DateTime(currentDate.Year, 1, 1).ToUniversalTime();
+        var firstDayOfMonth = new DateTime(currentDate.Year, currentDate.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+        var firstDayOfYar = new DateTime(currentDate.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         var customerBalances = await _customerBalanceCalculator.GetCustomerBalance(
             request.CustomerId, request.PublisherId, gatewayGroup: true);

@@ -22,7 +22,7 @@ public class QueryHandler: IRequestHandler<Query, long>
             .NotDeleted()
             .Where(c => c.PublisherId == request.PublisherId && c.CustomerId == request.CustomerId)
             .Where(c => c.CommitmentStatus != PayrollCommitmentStatus.Declined && c.CheckStatus != PayrollCheckStatus.Declined)
-            .Where(c => request.CreatedAtFrom < c.CreatedAt && c.CreatedAt < request.CreatedAtTo);
+            .Where(c => request.CreatedAtFrom <= c.CreatedAt && c.CreatedAt < request.CreatedAtTo);
         if (request.Gateway.HasValue)
             query = query.Where(x => x.Gateway == request.Gateway);
         

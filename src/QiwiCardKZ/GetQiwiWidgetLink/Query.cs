@@ -29,10 +29,10 @@ public sealed record Query(string CallBackUrl, Dictionary<string, string> HttpRe
                     .Split('&')
                     .Select(x => x.Split('='))
                     .Where(x => x.Length == 2)
-                    .ToDictionary(key => key[0], value => value[1]);
+                    .ToDictionary(key => key[0], value => Uri.UnescapeDataString(value[1]));
 
-                // Rebuilds the callback as path?params with each value URL-encoded; keys are left
-                // as given.
+                // Rebuilds the callback as path?params with each value (unescaped above, as
+                // Uri.Query escapes it) URL-encoded once; keys are left as given.
                 _encodedCallBackUrl = string.Join('?', urlParams.GetLeftPart(UriPartial.Path), GetEncodedQueryString(queryParams));
             }
 
