@@ -6,6 +6,7 @@ using MediatR;
 using Newtonsoft.Json;
 using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.ConfigHub.Client.Extensions;
+using PublisherBackend.Extensions;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PayrollExecutor.Contracts;
 using PublisherBackend.PayrollExecutor.Contracts.SolarStaff;
@@ -221,7 +222,7 @@ public class Validator : AbstractValidator<PayrollCreationRequest>
                     // a 100 payout with 900 already paid this month and a monthly limit of 1000,
                     // the total is exactly 1000 and passes; 901 already paid fails.
                     var now = DateTime.UtcNow;
-                    var monthStart = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+                    var monthStart = now.FirstDayOfMonth();
                     return (await mediator.Send(new CustomerAmountQuery(
                                 request.PublisherId,
                                 request.CustomerId,

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using PublisherBackend.BalanceCalculation;
 using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.ConfigHub.Client.Dto;
+using PublisherBackend.Extensions;
 using PublisherBackend.Extensions.JsonReader;
 using PublisherBackend.PayrollExecutor.Contracts;
 using PublisherBackend.PayrollExecutor.Contracts.SolarStaff;
@@ -92,7 +93,7 @@ public class QueryHandler : IRequestHandler<Query, ResultElement>
         // Month and year windows start at midnight on the first day of the current UTC month and
         // year and end now. For example, at 15 March 10:00 UTC the monthly window is 1 March 00:00
         // to 15 March 10:00.
-        var firstDayOfMonth = new DateTime(currentDate.Year, currentDate.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+        var firstDayOfMonth = currentDate.FirstDayOfMonth();
         var firstDayOfYar = new DateTime(currentDate.Year, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         var customerBalances = await _customerBalanceCalculator.GetCustomerBalance(
