@@ -1,5 +1,6 @@
 using Core.Exceptions;
 using Newtonsoft.Json.Linq;
+using PublisherBackend.Extensions;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PhoneVerification.Contracts;
 using PublisherBackend.Storage.Models;
@@ -24,7 +25,7 @@ public class CreationStatusTests(TestHost host)
         });
         await host.Store(new DbCustomerBalance { PublisherId = publisherId, CustomerId = "c-1", Currency = "RUB", Value = 8_000 },
             TestHost.NewPayroll(publisherId, "c-1", 1_500),
-            TestHost.NewPayroll(publisherId, "c-1", 700, createdAt: new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddHours(-4)));
+            TestHost.NewPayroll(publisherId, "c-1", 700, createdAt: DateTime.UtcNow.FirstDayOfMonth().AddHours(-4)));
 
         var status = await TestHost.InTimeZone("Asia/Tokyo", () => host.Send(new CreationStatus.Query(publisherId, "c-1")));
 
